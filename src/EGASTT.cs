@@ -19,8 +19,10 @@ namespace VALLENEX
 {
     public partial class EGASTT
     {
+        public string POSC;
+
         //Check dữ liệu có nằm trong Khóa Lập Chứng Từ
-        private string OpenFinPeriodCheck(ADODB.Recordset RS1, Int64 date1, string dstids, string TrType)
+        public string OpenFinPeriodCheck(ADODB.Recordset RS1, Int64 date1, string dstids, string TrType)
         {
             string res = "";
             string datechar = "";

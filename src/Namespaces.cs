@@ -1,0 +1,5 @@
+// Host namespaces that the files import and use nothing from.
+namespace BOS { }
+namespace BOSComon { }
+namespace BOSB { }
+namespace WebSecurity { }
