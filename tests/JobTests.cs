@@ -101,7 +101,7 @@ public class JobTests
 
     static string Check(string date, string dstids, string TrType, string POSC = "ABC01")
     {
-        return new EGASTT { POSC = POSC }.OpenFinPeriodCheck(RS(), BOSL.localsetting.DateTimeParse(ref date), dstids, TrType);
+        return new EGASTT { POSC = POSC }.OpenFinPeriodCheck(RS(), D(date), dstids, TrType);
     }
 
     static long D(string date)
