@@ -44,8 +44,8 @@ namespace VALLENEX
             RS1.Open(sqlt);
             if (RS1.EOF == false)
             {
-                date2 = Convert.ToInt64(Int64.Parse((RS1.Fields[0].Value).ToString()));
-                date3 = Convert.ToInt64(Int64.Parse((RS1.Fields[1].Value).ToString()));
+                date2 = Int64.Parse(RS1.Fields[0].Value.ToString());
+                date3 = Int64.Parse(RS1.Fields[1].Value.ToString());
             }
             else
             {
@@ -56,8 +56,8 @@ namespace VALLENEX
                 RS1.Open(sqlt);
                 if (RS1.EOF == false)
                 {
-                    date2 = Convert.ToInt64(Int64.Parse((RS1.Fields[0].Value).ToString()));
-                    date3 = Convert.ToInt64(Int64.Parse((RS1.Fields[1].Value).ToString()));
+                    date2 = Int64.Parse(RS1.Fields[0].Value.ToString());
+                    date3 = Int64.Parse(RS1.Fields[1].Value.ToString());
                 }
                 else
                 {
@@ -99,7 +99,7 @@ namespace VALLENEX
             {
                 // The value is compared with the current day of the month, so it acts as a monthly
                 // cutoff day.
-                date11 = Convert.ToInt64(Int64.Parse(RS1.Fields[0].Value.ToString()));
+                date11 = Int64.Parse(RS1.Fields[0].Value.ToString());
             }
             RS1.Close();
             date0 = BOSL.localsetting.SQLgetDate();
