@@ -25,12 +25,12 @@ namespace VALLENEX
         public string OpenFinPeriodCheck(ADODB.Recordset RS1, Int64 date1, string dstids, string TrType)
         {
             string res = "";
-            string datechar = "";
-            string d1 = "";
-            string m1 = "";
-            Int64 date2 = 0, date3 = 0, date12 = 0, date11 = 0;
-            Int64 date0;
-            Int64 date01, datemonth;
+            string lockDateText = "";
+            string posCode = "";
+            string lastMonthStartText = "";
+            Int64 fromDate = 0, toDate = 0, lockDate = 0, cutoffDay = 0;
+            Int64 now;
+            Int64 monthStart, lastMonthStart;
             // Doubling single quotes keeps the type code inside its SQL string literal.
             string trTypeSafe = (TrType ?? "").Replace("'", "''");
             // Each id is parsed as Int64, so a null, empty or non-numeric entry throws instead of
@@ -44,8 +44,8 @@ namespace VALLENEX
             RS1.Open(sqlt);
             if (RS1.EOF == false)
             {
-                date2 = Int64.Parse(RS1.Fields[0].Value.ToString());
-                date3 = Int64.Parse(RS1.Fields[1].Value.ToString());
+                fromDate = Int64.Parse(RS1.Fields[0].Value.ToString());
+                toDate = Int64.Parse(RS1.Fields[1].Value.ToString());
             }
             else
             {
@@ -56,14 +56,14 @@ namespace VALLENEX
                 RS1.Open(sqlt);
                 if (RS1.EOF == false)
                 {
-                    date2 = Int64.Parse(RS1.Fields[0].Value.ToString());
-                    date3 = Int64.Parse(RS1.Fields[1].Value.ToString());
+                    fromDate = Int64.Parse(RS1.Fields[0].Value.ToString());
+                    toDate = Int64.Parse(RS1.Fields[1].Value.ToString());
                 }
                 else
                 {
                     RS1.Close();
                     // Last fallback, per-outlet system parameters; with several outlets, later
-                    // rows overwrite earlier ones, and d1 keeps the outlet code of the last row
+                    // rows overwrite earlier ones, and posCode keeps the outlet code of the last row
                     // read.
                     sqlt = "Select Sysparams.C, SysValue, POS.C From SysParams Inner Join POS On paramClass=POS.C Where Sysparams.C In ('PERPOSTFROM','PERPOSTTO') And SysValue is Not Null And POS.I In (" + dstIdList + ")";
                     RS1.Open(sqlt);
@@ -71,13 +71,13 @@ namespace VALLENEX
                     {
                         if (RS1.Fields[0].Value.ToString() == "PERPOSTFROM")
                         {
-                            date2 = Int64.Parse((RS1.Fields[1].Value).ToString());
-                            d1 = (RS1.Fields[2].Value.ToString());
+                            fromDate = Int64.Parse(RS1.Fields[1].Value.ToString());
+                            posCode = RS1.Fields[2].Value.ToString();
                         }
                         else
                         {
-                            date3 = Int64.Parse((RS1.Fields[1].Value).ToString());
-                            d1 = (RS1.Fields[2].Value.ToString());
+                            toDate = Int64.Parse(RS1.Fields[1].Value.ToString());
+                            posCode = RS1.Fields[2].Value.ToString();
                         }
                         RS1.MoveNext();
                     }
@@ -90,8 +90,8 @@ namespace VALLENEX
             RS1.Open(sqlt);
             if (RS1.EOF == false)
             {
-                datechar = RS1.Fields[0].Value.ToString();
-                date12 = BOSL.localsetting.DateTimeParse(ref datechar);
+                lockDateText = RS1.Fields[0].Value.ToString();
+                lockDate = BOSL.localsetting.DateTimeParse(ref lockDateText);
             }
             RS1.Close();
             RS1.Open(sqlt1);
@@ -99,40 +99,40 @@ namespace VALLENEX
             {
                 // The value is compared with the current day of the month, so it acts as a monthly
                 // cutoff day.
-                date11 = Int64.Parse(RS1.Fields[0].Value.ToString());
+                cutoffDay = Int64.Parse(RS1.Fields[0].Value.ToString());
             }
             RS1.Close();
-            date0 = BOSL.localsetting.SQLgetDate();
+            now = BOSL.localsetting.SQLgetDate();
             string monthchar = "M";
             string yearchar = "Y";
             string daychar = "D";
-            string m2 = "1/" + Convert.ToString(BOSL.localsetting.DateTimePart(date0, ref monthchar)) + "/" + Convert.ToString(BOSL.localsetting.DateTimePart(date0, ref yearchar)) + " 00:00:00";
+            string monthStartText = "1/" + Convert.ToString(BOSL.localsetting.DateTimePart(now, ref monthchar)) + "/" + Convert.ToString(BOSL.localsetting.DateTimePart(now, ref yearchar)) + " 00:00:00";
             // January has no previous month in the same year, so it rolls back to December of the
             // year before; for example, today 15/1/2024 gives "1/12/2023 00:00:00".
-            if (BOSL.localsetting.DateTimePart(date0, ref monthchar) == 1)
+            if (BOSL.localsetting.DateTimePart(now, ref monthchar) == 1)
             {
-                m1 = "1/12/" + Convert.ToString(BOSL.localsetting.DateTimePart(date0, ref yearchar) - 1) + " 00:00:00";
+                lastMonthStartText = "1/12/" + Convert.ToString(BOSL.localsetting.DateTimePart(now, ref yearchar) - 1) + " 00:00:00";
             }
             else
             {
-                m1 = "1/" + Convert.ToString(BOSL.localsetting.DateTimePart(date0, ref monthchar) - 1) + "/" + Convert.ToString(BOSL.localsetting.DateTimePart(date0, ref yearchar)) + " 00:00:00";
+                lastMonthStartText = "1/" + Convert.ToString(BOSL.localsetting.DateTimePart(now, ref monthchar) - 1) + "/" + Convert.ToString(BOSL.localsetting.DateTimePart(now, ref yearchar)) + " 00:00:00";
             }
-            date01 = BOSL.localsetting.DateTimeParse(ref m2);
-            datemonth = BOSL.localsetting.DateTimeParse(ref m1);
+            monthStart = BOSL.localsetting.DateTimeParse(ref monthStartText);
+            lastMonthStart = BOSL.localsetting.DateTimeParse(ref lastMonthStartText);
             // Lock checks return at once, so only one lock message is reported, and it takes
             // precedence over period messages.
-            if (date12 > 0 && date12 > date1)
+            if (lockDate > 0 && lockDate > date1)
             {
-                res = "10001^Hệ thống đang khóa dữ liệu đến thời điểm " + datechar + ";";
+                res = "10001^Hệ thống đang khóa dữ liệu đến thời điểm " + lockDateText + ";";
                 return res;
             }
-            if (date11 > 0)
+            if (cutoffDay > 0)
             {
                 // After the cutoff day, everything before the first of this month is locked; up to
                 // the cutoff, only what is before the first of last month.
-                if (BOSL.localsetting.DateTimePart(date0, ref daychar) > date11)
+                if (BOSL.localsetting.DateTimePart(now, ref daychar) > cutoffDay)
                 {
-                    if (date1 < date01)
+                    if (date1 < monthStart)
                     {
                         res = "10002^Hệ thống đang khóa dữ liệu đến thời điểm cuối tháng trước;";
                         return res;
@@ -140,24 +140,24 @@ namespace VALLENEX
                 }
                 else
                 {
-                    if (date1 < datemonth)
+                    if (date1 < lastMonthStart)
                     {
                         res = "10003^Hệ thống đang khóa dữ liệu đến thời điểm cuối tháng trước nữa;";
                         return res;
                     }
                 }
             }
-            if (date2 > 0 && date2 > date1)
+            if (fromDate > 0 && fromDate > date1)
             {
-                res = "1004^Không trong khoảng mở kỳ kế toán phương thức: " + BOSL.localsetting.DateTimeStrVN(date1) + " < " + BOSL.localsetting.DateStrVN(date2) + " (" + d1 + ");";
+                res = "1004^Không trong khoảng mở kỳ kế toán phương thức: " + BOSL.localsetting.DateTimeStrVN(date1) + " < " + BOSL.localsetting.DateStrVN(fromDate) + " (" + posCode + ");";
             }
             // ToDate marks the start of its day; adding 86399 keeps the whole last day open, for
             // example 00:00:00 plus 86399 gives 23:59:59.
-            if (date3 > 0 && date3 + 24 * 60 * 60 - 1 < date1)
+            if (toDate > 0 && toDate + 24 * 60 * 60 - 1 < date1)
             {
                 // Appended rather than assigned, so both the 1004 and the 1005 message can appear
                 // together.
-                res = res + "1005^Không trong khoảng mở kỳ kế toán phương thức: " + BOSL.localsetting.DateTimeStrVN(date1) + " > " + BOSL.localsetting.DateStrVN(date3) + " (" + d1 + ");";
+                res = res + "1005^Không trong khoảng mở kỳ kế toán phương thức: " + BOSL.localsetting.DateTimeStrVN(date1) + " > " + BOSL.localsetting.DateStrVN(toDate) + " (" + posCode + ");";
             }
             // Empty text means posting is allowed.
             return res;
