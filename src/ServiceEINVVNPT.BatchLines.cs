@@ -27,9 +27,7 @@ namespace VALLENEX
                 {
                     // InvDate is read but not used.
                     long InvDate = (RS.Fields["INVDATE"].Value is DBNull ? 0 : long.Parse(RS.Fields["INVDATE"].Value.ToString()));
-                    string InvKey = (RS.Fields["INVKEY"].Value is DBNull ? "" : WebUtils.EINVEncode(long.Parse(RS.Fields["INVKEY"].Value.ToString())));
-
-                    Key = InvKey;
+                    Key = (RS.Fields["INVKEY"].Value is DBNull ? "" : WebUtils.EINVEncode(long.Parse(RS.Fields["INVKEY"].Value.ToString())));
                 }
                 else
                     throw new Exception();
