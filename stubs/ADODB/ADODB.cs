@@ -52,7 +52,7 @@ namespace ADODB
         List<object[]> rows;
         int pos;
 
-        public int State { get { return rows == null ? 0 : 1; } }
+        public int State { get { return (int)(rows == null ? ObjectStateEnum.adStateClosed : ObjectStateEnum.adStateOpen); } }
         public bool EOF { get { return pos >= rows.Count; } }
 
         public void Open(object Source)
